@@ -18,53 +18,6 @@ namespace EvvoNia.WyreStorm.Core
     }
 
     /// <summary>
-    /// One matrix model: its port counts, port prefixes and dialect.
-    /// </summary>
-    public sealed class MatrixModel
-    {
-        /// <summary>
-        /// No validation: counts, prefixes and slots are stored as given. CecPrefixes must not be
-        /// null because CecPower enumerates it.
-        /// </summary>
-        public MatrixModel(string name, int inputs, int outputs, string inPrefix,
-            string outputToken, IReadOnlyList<string> cecPrefixes, bool allowsAll,
-            int presetSlots, PresetStyle presetStyle, bool routingIsMp)
-        {
-            Name = name;
-            Inputs = inputs;
-            Outputs = outputs;
-            InPrefix = inPrefix;
-            OutputToken = outputToken;
-            CecPrefixes = cecPrefixes;
-            AllowsAll = allowsAll;
-            PresetSlots = presetSlots;
-            PresetStyle = presetStyle;
-            RoutingIsMp = routingIsMp;
-        }
-
-        public string Name { get; }
-        public int Inputs { get; }
-        public int Outputs { get; }
-        public string InPrefix { get; }
-        public string OutputToken { get; }
-        public IReadOnlyList<string> CecPrefixes { get; }
-
-        /// <summary>True where the "all" form of the commands is accepted.</summary>
-        public bool AllowsAll { get; }
-        /// <summary>Presets 1..PresetSlots.</summary>
-        public int PresetSlots { get; }
-        public PresetStyle PresetStyle { get; }
-        public bool RoutingIsMp { get; }
-
-        /// <summary>
-        /// Invariant culture keeps the digits ASCII whatever the thread culture; with InPrefix
-        /// "hdmiin", Input(3) gives "hdmiin3".
-        /// </summary>
-        public string Input(int index) { return InPrefix + index.ToString(CultureInfo.InvariantCulture); }
-        public string Output(int index) { return OutputToken + index.ToString(CultureInfo.InvariantCulture); }
-    }
-
-    /// <summary>
     /// The WyreStorm dialect: ASCII text over TCP port 23, each command terminated
     /// by carriage return and line feed.
     /// </summary>
@@ -201,7 +154,7 @@ namespace EvvoNia.WyreStorm.Core
             return "SET SW " + (input == 0 ? m.InPrefix + "0" : m.Input(input)) + " " + m.Output(output);
         }
 
-        /// <summary>Input 0 means no source; <see cref="MatrixModel.AllowsAll" /> units only.</summary>
+        /// <summary>Input 0 means no source; <see cref="MatrixModel.SupportsOff" /> units only.</summary>
         public static string SwitchAll(MatrixModel m, int input)
         {
             return "SET SW " + (input == 0 ? m.InPrefix + "0" : m.Input(input)) + " all";
