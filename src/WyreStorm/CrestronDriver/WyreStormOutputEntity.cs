@@ -10,6 +10,8 @@ using EvvoNia.WyreStorm.Core;
 
 namespace EvvoNia.WyreStorm.CrestronDriver
 {
+    using Crestron = global::Crestron;
+
     /// <summary>One hardware output: a tile with its own Source selector. The matrix is the single model;
     /// the selector commands a route and the UI rides the confirmation.</summary>
     internal sealed class WyreStormOutputEntity : ReflectedAttributeDriverEntity
@@ -58,10 +60,10 @@ namespace EvvoNia.WyreStorm.CrestronDriver
 
         // ---- Entity properties ----
 
-        [EntityProperty(Id = "onlineIndicator:isOnline", Type = Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValueType.Bool)]
+        [EntityProperty(Id = "onlineIndicator:isOnline", Type = Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValueType.Boolean)]
         public bool OnlineIndicatorIsOnline { get => _isOnline; private set => Set("onlineIndicator:isOnline", value, ref _isOnline); }
 
-        [EntityProperty(Id = "readyIndicator:isReady", Type = Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValueType.Bool)]
+        [EntityProperty(Id = "readyIndicator:isReady", Type = Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValueType.Boolean)]
         public bool ReadyIndicatorIsReady { get => _isReady; private set => Set("readyIndicator:isReady", value, ref _isReady); }
 
         [EntityProperty(Id = "deviceLabel", FriendlyName = "Device Label", Type = Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValueType.String)]

@@ -38,7 +38,7 @@ namespace EvvoNia.WyreStorm.CrestronDriver
         private MatrixController _controller;
         private EvvoNiaLicense _license;
 
-        internal DataDrivenConfigurationController ConfigurationController { get; }
+        public DataDrivenConfigurationController ConfigurationController { get; }
 
         /// <summary>
         /// Looked up on each access, so it always follows the current language.
