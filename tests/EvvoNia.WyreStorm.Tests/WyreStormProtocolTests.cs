@@ -10,7 +10,7 @@ namespace EvvoNia.WyreStorm.Tests
         [InlineData(" mx-0808/h2a ", "MX-0808-H2A")]
         [InlineData("0808H2A", "MX-0808-H2A")]
         [InlineData("MX-0404-HDMI rev2", "MX-0404-HDMI")]
-        [InlineData("MXV-0808-H2A", "MXV-0808-H2A")]
+        [InlineData("MX-0808-H2A-MK2", "MX-0808-H2A-MK2")]
         [InlineData("H2A", null)]
         [InlineData("--", null)]
         [InlineData(null, null)]
