@@ -39,7 +39,8 @@ while ((line = Console.ReadLine()) != null)
                     : "errors: " + errors.Message + " " + string.Join(", ", errors.ItemErrors.Select(e => e.Key + ": " + e.Value)));
                 break;
             case "do":
-                Entity(words[1]).ExecuteCommand(words[2].Split(' ')[0], Values(words[2].Substring(words[2].Split(' ')[0].Length)));
+                string[] call = words[2].Split(' ', 2);
+                Entity(words[1]).ExecuteCommand(call[0], Values(call.Length > 1 ? call[1] : string.Empty));
                 break;
             case "get":
                 Console.WriteLine(words[1] + " " + words[2] + " == " + Entity(words[1]).GetPropertyValue(words[2]));

@@ -263,29 +263,41 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         }
     }
 
-    /// <summary>extension:doCommand runs the command named by its "command" parameter with the other parameters.</summary>
-    public sealed class ExtensionDoCommandExecutor : CommandExecutor
+    /// <summary>What both extension commands share: finding the command they run by name.</summary>
+    public abstract class ExtensionCommandExecutor : CommandExecutor
     {
         private readonly Func<string, CommandExecutor> _getCommand;
         private readonly DriverControllerLogger _logger;
 
-        public ExtensionDoCommandExecutor(Func<string, CommandExecutor> getCommand, DriverControllerLogger logger)
+        protected ExtensionCommandExecutor(Func<string, CommandExecutor> getCommand, DriverControllerLogger logger)
         {
             _getCommand = getCommand;
             _logger = logger;
         }
 
+        /// <summary>An unknown or empty name is logged under the extension command's id.</summary>
+        protected void Run(string extension, string name, object instance, IDictionary<string, DriverEntityValue?> parameters)
+        {
+            CommandExecutor command = string.IsNullOrEmpty(name) ? null : _getCommand(name);
+            if (command == null)
+                _logger?.Log(extension, LogEntryLevel.Error, "Unknown command '" + name + "'");
+            else
+                command.Execute(instance, parameters);
+        }
+    }
+
+    /// <summary>extension:doCommand runs the command named by its "command" parameter with the other parameters.</summary>
+    public sealed class ExtensionDoCommandExecutor : ExtensionCommandExecutor
+    {
+        public ExtensionDoCommandExecutor(Func<string, CommandExecutor> getCommand, DriverControllerLogger logger)
+            : base(getCommand, logger) { }
+
         public override void Execute(object instance, IDictionary<string, DriverEntityValue?> parameters)
         {
             DriverEntityValue? name;
             parameters.TryGetValue("command", out name);
-            CommandExecutor command = name == null ? null : _getCommand(name.Value.ToString());
-            if (command == null)
-            {
-                _logger?.Log("extension:doCommand", LogEntryLevel.Error, "Unknown command '" + name + "'");
-                return;
-            }
-            command.Execute(instance, parameters.Where(p => p.Key != "command").ToDictionary(p => p.Key, p => p.Value));
+            Run("extension:doCommand", name?.ToString(), instance,
+                parameters.Where(p => p.Key != "command").ToDictionary(p => p.Key, p => p.Value));
         }
     }
 
@@ -293,16 +305,10 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
     /// extension:setPropertyValue sets the property named by its "property" parameter to its "value"
     /// parameter through the command set+Property, so isAwake is set by setIsAwake.
     /// </summary>
-    public sealed class ExtensionSetPropertyValueExecutor : CommandExecutor
+    public sealed class ExtensionSetPropertyValueExecutor : ExtensionCommandExecutor
     {
-        private readonly Func<string, CommandExecutor> _getCommand;
-        private readonly DriverControllerLogger _logger;
-
         public ExtensionSetPropertyValueExecutor(Func<string, CommandExecutor> getCommand, DriverControllerLogger logger)
-        {
-            _getCommand = getCommand;
-            _logger = logger;
-        }
+            : base(getCommand, logger) { }
 
         public override void Execute(object instance, IDictionary<string, DriverEntityValue?> parameters)
         {
@@ -310,14 +316,8 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
             parameters.TryGetValue("property", out property);
             parameters.TryGetValue("value", out value);
             string name = property == null ? string.Empty : property.Value.ToString();
-            CommandExecutor command = name.Length == 0 ? null
-                : _getCommand("set" + char.ToUpperInvariant(name[0]) + name.Substring(1));
-            if (command == null)
-            {
-                _logger?.Log("extension:setPropertyValue", LogEntryLevel.Error, "No setter for property '" + name + "'");
-                return;
-            }
-            command.Execute(instance, new Dictionary<string, DriverEntityValue?> { { "value", value } });
+            Run("extension:setPropertyValue", name.Length == 0 ? null : "set" + char.ToUpperInvariant(name[0]) + name.Substring(1),
+                instance, new Dictionary<string, DriverEntityValue?> { { "value", value } });
         }
     }
 }

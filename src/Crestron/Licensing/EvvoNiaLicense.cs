@@ -81,7 +81,6 @@ namespace EvvoNia.Crestron.Licensing
             {
                 if (_disposed || (key == _key && _pending != null)) return;
                 _key = key;
-                _verdict = LicenseVerdict.Unknown;
                 _checkedUtc = default(DateTime);
                 _unreachable = false;
                 // The store holds "verdict|ticks|key"; a verdict kept for another key is not used.
