@@ -38,6 +38,8 @@ namespace EvvoNia.WyreStorm.Core
         // comunicação com a matriz
         private readonly ConcurrentQueue<string> _queue = new ConcurrentQueue<string>();
         private readonly SemaphoreSlim _signal = new SemaphoreSlim(0);
+        // leitura e escrita dividem o stream: só uma escrita por vez
+        private readonly SemaphoreSlim _writeGate = new SemaphoreSlim(1, 1);
         private readonly TelnetLineReader _reader = new TelnetLineReader();
         private readonly object _lock = new object();
 
@@ -290,11 +292,13 @@ namespace EvvoNia.WyreStorm.Core
                         lines = _reader.Push(buffer, 0, read, reply);
                     }
                     // Bytes the reader produces as a reply are written straight back, bypassing
-                    // the queue and the command gap.
+                    // the queue and the command gap, but not the writer's gate.
                     if (reply.Count > 0)
                     {
                         var bytes = reply.ToArray();
-                        await stream.WriteAsync(bytes, 0, bytes.Length, ct).ConfigureAwait(false);
+                        await _writeGate.WaitAsync(ct).ConfigureAwait(false);
+                        try { await stream.WriteAsync(bytes, 0, bytes.Length, ct).ConfigureAwait(false); }
+                        finally { _writeGate.Release(); }
                     }
                     foreach (var line in lines)
                     {
@@ -317,8 +321,13 @@ namespace EvvoNia.WyreStorm.Core
                 if (!_queue.TryDequeue(out command)) continue;
 
                 byte[] bytes = WyreStormProtocol.Encode(command);
-                await stream.WriteAsync(bytes, 0, bytes.Length, ct).ConfigureAwait(false);
-                await stream.FlushAsync(ct).ConfigureAwait(false);
+                await _writeGate.WaitAsync(ct).ConfigureAwait(false);
+                try
+                {
+                    await stream.WriteAsync(bytes, 0, bytes.Length, ct).ConfigureAwait(false);
+                    await stream.FlushAsync(ct).ConfigureAwait(false);
+                }
+                finally { _writeGate.Release(); }
                 // This pause keeps consecutive commands CommandGapMs apart.
                 if (CommandGapMs > 0) await Task.Delay(CommandGapMs, ct).ConfigureAwait(false);
             }
