@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
@@ -18,7 +19,7 @@ namespace EvvoNia.WyreStorm.Core
         private CancellationTokenSource _runCts;
         private Task _runTask = Task.CompletedTask;
         private string _host = string.Empty;
-        private int _port = 23;
+        private int _port = WyreStormProtocol.DefaultPort;
         private MatrixState _state;
         private MatrixModel _model = WyreStormProtocol.DefaultModel;
         private string _lastError = string.Empty;
@@ -30,7 +31,7 @@ namespace EvvoNia.WyreStorm.Core
         /// Indexed by output number 1..16, and slot 0 is unused. -1 means the route is unknown, and
         /// outputs above 16 are never tracked.
         /// </summary>
-        private readonly int[] _routes = new int[17];
+        private readonly int[] _routes = new int[WyreStormProtocol.MaxPorts + 1];
         private bool _connected;
         private bool _disposed;
         private DateTime _lastReceive = DateTime.UtcNow;
@@ -49,7 +50,7 @@ namespace EvvoNia.WyreStorm.Core
         public TimeSpan PollInterval { get; set; } = TimeSpan.FromSeconds(30);
         public int SilentPollsBeforeReconnect { get; set; } = 3;
         public TimeSpan RefreshAfterBulk { get; set; } = TimeSpan.FromMilliseconds(1500);
-        public int CommandGapMs { get; set; } = 200;
+        public int CommandGapMs { get; set; } = WyreStormProtocol.DefaultGapMs;
 
         // comandos só enfileiram com a plataforma licenciada
         public Func<bool> CommandsAllowed { get; set; } = () => true;
@@ -81,7 +82,7 @@ namespace EvvoNia.WyreStorm.Core
             lock (_lock)
             {
                 // Returns -1 for outputs outside 1..16 and for routes not yet known.
-                return output >= 1 && output <= 16 ? _routes[output] : -1;
+                return output >= 1 && output <= WyreStormProtocol.MaxPorts ? _routes[output] : -1;
             }
         }
 
@@ -250,7 +251,7 @@ namespace EvvoNia.WyreStorm.Core
                 var writer = WriteLoopAsync(stream, linked.Token);
                 var poll = PollLoopAsync(linked.Token);
 
-                Enqueue("GET VER");
+                Enqueue(WyreStormProtocol.QueryVersion);
                 RefreshAll();
 
                 // Whichever loop ends first ends the connection. The others are cancelled and
@@ -282,8 +283,8 @@ namespace EvvoNia.WyreStorm.Core
                     // Zero bytes means the matrix closed the socket.
                     if (read <= 0) throw new IOException("conexão fechada pela matriz");
 
-                    var reply = new System.Collections.Generic.List<byte>();
-                    System.Collections.Generic.IList<string> lines;
+                    var reply = new List<byte>();
+                    IList<string> lines;
                     // Push runs under the lock because the reader is cleared under the same lock
                     // on reconnect.
                     lock (_lock)
@@ -409,7 +410,7 @@ namespace EvvoNia.WyreStorm.Core
 
         private void SetRoute(int output, int input)
         {
-            if (output < 1 || output > 16) return;
+            if (output < 1 || output > WyreStormProtocol.MaxPorts) return;
             bool changed;
             lock (_lock)
             {
@@ -439,7 +440,7 @@ namespace EvvoNia.WyreStorm.Core
 
         private void RaiseAllOutputs()
         {
-            for (int o = 1; o <= 16; o++) OutputChanged?.Invoke(o);
+            for (int o = 1; o <= WyreStormProtocol.MaxPorts; o++) OutputChanged?.Invoke(o);
         }
 
         // ---------------- comandos ----------------
@@ -510,7 +511,7 @@ namespace EvvoNia.WyreStorm.Core
         public bool SetStandbyCommand(bool standby)
         {
             if (!Model.SupportsStandby) return false;
-            if (!Enqueue(standby ? "STANDBY" : "WAKE")) return false;
+            if (!Enqueue(standby ? WyreStormProtocol.Standby : WyreStormProtocol.Wake)) return false;
             SetStandby(standby);
             return true;
         }
@@ -521,7 +522,7 @@ namespace EvvoNia.WyreStorm.Core
             if (!Enqueue(WyreStormProtocol.QueryAll())) return false;
             // The standby query's result is ignored. The return value depends only on the route
             // query.
-            if (Model.SupportsStandby) Enqueue("GET STANDBY");
+            if (Model.SupportsStandby) Enqueue(WyreStormProtocol.QueryStandby);
             return true;
         }
 

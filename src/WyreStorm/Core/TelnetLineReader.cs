@@ -110,7 +110,7 @@ namespace EvvoNia.WyreStorm.Core
                     continue;
                 }
 
-                if (b == (byte)'>' && _line.Length == 0)
+                if (b == '>' && _line.Length == 0)
                 {
                     continue;
                 }

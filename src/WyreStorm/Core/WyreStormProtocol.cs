@@ -194,7 +194,7 @@ namespace EvvoNia.WyreStorm.Core
         /// </summary>
         public static string RecallPreset(MatrixModel m, int preset)
         {
-            // The preset is not checked against PresetSlots. MX-1616-SCL gets "GET PRESET_V 5",
+            // The preset is not checked against Presets. MX-1616-SCL gets "GET PRESET_V 5",
             // the others "RESTORE PRESET 5".
             return (m.PresetStyle == PresetStyle.PresetV ? "GET PRESET_V " : "RESTORE PRESET ")
                 + preset.ToString(CultureInfo.InvariantCulture);
