@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.EntityModel.Logging;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
@@ -10,8 +11,6 @@ using EvvoNia.WyreStorm.Core;
 
 namespace EvvoNia.WyreStorm.CrestronDriver
 {
-    using Crestron = global::Crestron;
-
     /// <summary>One hardware output: a tile with its own Source selector. The matrix is the single model;
     /// the selector commands a route and the UI rides the confirmation.</summary>
     internal sealed class WyreStormOutputEntity : ReflectedAttributeDriverEntity
@@ -47,7 +46,7 @@ namespace EvvoNia.WyreStorm.CrestronDriver
             AddCommand(this, "extension:doCommand", new ExtensionDoCommandExecutor(GetCommand, resources.Logger));
             AddCommand(this, "extension:setPropertyValue", new ExtensionSetPropertyValueExecutor(GetCommand, resources.Logger));
 
-            LabelProperties.Register((id, property) => AddProperty(this, id, property), () => S);
+            LabelProperties.Register((id, property) => AddProperty(this, id, property), () => Strings);
             // Builds the source selector before ApplyState, which notifies "source".
             ReloadSources();
             _deviceLabel = _platform.OutputName(output);
@@ -56,21 +55,21 @@ namespace EvvoNia.WyreStorm.CrestronDriver
 
         public int Output { get; }
         private MatrixController Controller => _platform.Controller;
-        private Strings S => _platform.Strings;
+        private Strings Strings => _platform.Strings;
 
         // ---- Entity properties ----
 
-        [EntityProperty(Id = "onlineIndicator:isOnline", Type = Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValueType.Boolean)]
+        [EntityProperty(Id = "onlineIndicator:isOnline", Type = DriverEntityValueType.Boolean)]
         public bool OnlineIndicatorIsOnline { get => _isOnline; private set => Set("onlineIndicator:isOnline", value, ref _isOnline); }
 
-        [EntityProperty(Id = "readyIndicator:isReady", Type = Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValueType.Boolean)]
+        [EntityProperty(Id = "readyIndicator:isReady", Type = DriverEntityValueType.Boolean)]
         public bool ReadyIndicatorIsReady { get => _isReady; private set => Set("readyIndicator:isReady", value, ref _isReady); }
 
-        [EntityProperty(Id = "deviceLabel", FriendlyName = "Device Label", Type = Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValueType.String)]
+        [EntityProperty(Id = "deviceLabel", FriendlyName = "Device Label", Type = DriverEntityValueType.String)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public string DeviceLabel { get => _deviceLabel; private set => Set("deviceLabel", value, ref _deviceLabel); }
 
-        [EntityProperty(Id = "tileStatus", Type = Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValueType.String)]
+        [EntityProperty(Id = "tileStatus", Type = DriverEntityValueType.String)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public string TileStatus { get => _tileStatus; private set => Set("tileStatus", value, ref _tileStatus); }
 
@@ -80,7 +79,7 @@ namespace EvvoNia.WyreStorm.CrestronDriver
         // ---- Commands ----
 
         [EntityCommand(Id = "setSource", FriendlyName = "Set Source")]
-        public void SetSource([EntityParameter(Id = "value", Type = Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValueType.String)] string value)
+        public void SetSource([EntityParameter(Id = "value", Type = DriverEntityValueType.String)] string value)
         {
             SelectSource(value);
         }
@@ -125,7 +124,7 @@ namespace EvvoNia.WyreStorm.CrestronDriver
 
             // The first build (from the constructor) raises no definition-changed event, since
             // nothing has been published yet.
-            bool name = _sourcesKey != null;
+            bool changed = _sourcesKey != null;
             _sourcesKey = key;
             using (DefinitionLock.Enter())
             {
@@ -135,7 +134,7 @@ namespace EvvoNia.WyreStorm.CrestronDriver
                 AddCommand(this, "selectSource", DynamicDefinitions.ChoiceCommand("selectSource", "Select Source", "Source", options, SelectSource));
             }
             // Later rebuilds before Start are also kept silent.
-            if (name && !_suppress)
+            if (changed && !_suppress)
             {
                 RaiseDefinitionChangedEvent();
             }
@@ -174,7 +173,7 @@ namespace EvvoNia.WyreStorm.CrestronDriver
 
         public void Refresh()
         {
-            LabelProperties.NotifyAll(NotifyPropertyChanged, S);
+            LabelProperties.NotifyAll(NotifyPropertyChanged, Strings);
             DeviceLabel = _platform.OutputName(Output);
             Resync();
         }
@@ -208,12 +207,12 @@ namespace EvvoNia.WyreStorm.CrestronDriver
             // _isOnline is still false.
             if (!_isOnline && !_suppress)
             {
-                TileStatus = S.Offline;
+                TileStatus = Strings.Offline;
                 return;
             }
             // A negative route shows Unknown rather than an input name.
             int input = Controller?.Route(Output) ?? -1;
-            TileStatus = input < 0 ? S.Unknown : _platform.InputName(input);
+            TileStatus = input < 0 ? Strings.Unknown : _platform.InputName(input);
         }
 
         private void Set(string id, string value, ref string field)
@@ -229,7 +228,7 @@ namespace EvvoNia.WyreStorm.CrestronDriver
             // The field is still updated while suppressed, so Start reports current values.
             if (!_suppress)
             {
-                NotifyPropertyChanged(id, new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(value));
+                NotifyPropertyChanged(id, new DriverEntityValue(value));
             }
         }
 
@@ -242,7 +241,7 @@ namespace EvvoNia.WyreStorm.CrestronDriver
             field = value;
             if (!_suppress)
             {
-                NotifyPropertyChanged(id, new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(value));
+                NotifyPropertyChanged(id, new DriverEntityValue(value));
             }
         }
 
@@ -250,7 +249,7 @@ namespace EvvoNia.WyreStorm.CrestronDriver
         {
             if (!_suppress)
             {
-                NotifyPropertyChanged(id, new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(value ?? string.Empty));
+                NotifyPropertyChanged(id, new DriverEntityValue(value ?? string.Empty));
             }
         }
     }
