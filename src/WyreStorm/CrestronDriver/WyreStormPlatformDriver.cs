@@ -32,8 +32,8 @@ namespace EvvoNia.WyreStorm.CrestronDriver
         /// <summary>
         /// Slots 1 to 16 hold names by number; slot 0 is unused.
         /// </summary>
-        private readonly string[] _inputNames = new string[17];
-        private readonly string[] _outputNames = new string[17];
+        private readonly string[] _inputNames = new string[WyreStormProtocol.MaxPorts + 1];
+        private readonly string[] _outputNames = new string[WyreStormProtocol.MaxPorts + 1];
 
         private MatrixController _controller;
         private EvvoNiaLicense _license;
@@ -463,7 +463,7 @@ namespace EvvoNia.WyreStorm.CrestronDriver
             {
                 _language = ConfigValues.ReadString(language.Value) ?? _language;
             }
-            for (var i = 1; i <= 16; i++)
+            for (var i = 1; i <= WyreStormProtocol.MaxPorts; i++)
             {
                 DriverEntityValue? name;
                 if (values.TryGetValue("InputName" + i.ToString(), out name)
@@ -490,7 +490,7 @@ namespace EvvoNia.WyreStorm.CrestronDriver
         {
             // 0 is the off source; any number outside 1 to 16 gives the unknown text.
             if (input == 0) return Strings.OffSource;
-            if (input < 1 || input > 16) return Strings.Unknown;
+            if (input < 1 || input > WyreStormProtocol.MaxPorts) return Strings.Unknown;
             return string.IsNullOrEmpty(_inputNames[input]) ? Strings.DefaultInputName(input) : _inputNames[input];
         }
 
@@ -567,7 +567,7 @@ namespace EvvoNia.WyreStorm.CrestronDriver
             if (_controller != null)
                 return;
             // The controller checks the licence itself as well, through CommandsAllowed.
-            var controller = new MatrixController(line => LogInfo(line))
+            var controller = new MatrixController(LogInfo)
             {
                 CommandsAllowed = () => IsLicensed,
             };
@@ -623,7 +623,7 @@ namespace EvvoNia.WyreStorm.CrestronDriver
             }
             // Only a standby state that is known and true shows as off; an unknown state (null,
             // such as before the first report) counts as awake.
-            IsAwake = !(standby.GetValueOrDefault() && standby.HasValue);
+            IsAwake = standby != true;
             // SetAndNotify skips an unchanged value, so a forced publish sends isAwake again here
             // so that a control the user flipped snaps back to the real state.
             if (force && !_suppressNotifications)
@@ -794,7 +794,7 @@ namespace EvvoNia.WyreStorm.CrestronDriver
             var license = LicenseFactory != null
                 ? LicenseFactory(config)
                 : new EvvoNiaLicense(config, new CrestronLicenseHost(_args.DriverId, null, LogInfo),
-                    line => LogInfo(line), null, null, null);
+                    LogInfo, null, null, null);
             // Subscribed before Start so a status raised during Start is not lost; the valid flag
             // is then taken from the licence itself.
             license.StatusChanged += OnLicenseStatusChanged;
